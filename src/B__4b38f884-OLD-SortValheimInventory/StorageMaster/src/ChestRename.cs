@@ -33,7 +33,7 @@ namespace StorageMaster
             if (gui.m_containerName == null || !UI.UIKit.Init()) return;
 
             _field = UI.UIKit.InputField(gui.m_containerName.transform.parent, "",
-                FieldW, FieldH, interactable: true, multiline: false);
+                FieldW, FieldH, plain: true, findKeyHint: false);
             _field.name = "StorageMaster_ChestName";
             foreach (TMP_Text text in new[] { _field.textComponent, _field.placeholder as TMP_Text })
                 if (text != null)

@@ -114,12 +114,12 @@ public static class UIKit
         return rt;
     }
 
-    public static LayoutElement Size(this Component c, float w = -1f, float h = -1f, float flexW = -1f, float flexH = -1f)
+    public static LayoutElement Size(this Component c, float width = -1f, float height = -1f, float flex = -1f, float flexH = -1f)
     {
         LayoutElement le = c.GetComponent<LayoutElement>() ?? c.gameObject.AddComponent<LayoutElement>();
-        if (w >= 0f) { le.preferredWidth = w; le.minWidth = w; }
-        if (h >= 0f) { le.preferredHeight = h; le.minHeight = h; }
-        if (flexW >= 0f) le.flexibleWidth = flexW;
+        if (width >= 0f) { le.preferredWidth = width; le.minWidth = width; }
+        if (height >= 0f) { le.preferredHeight = height; le.minHeight = height; }
+        if (flex >= 0f) le.flexibleWidth = flex;
         if (flexH >= 0f) le.flexibleHeight = flexH;
         return le;
     }
@@ -155,10 +155,10 @@ public static class UIKit
     }
 
     /// <summary>Flexible empty filler for row layouts.</summary>
-    public static RectTransform Spacer(Transform parent, float w = -1f, float h = -1f, float flex = 1f)
+    public static RectTransform Spacer(Transform parent, float width = -1f, float height = -1f, float flex = 1f)
     {
         RectTransform rt = Rect(parent, "spacer");
-        Size(rt, w, h, w < 0 ? flex : -1, h < 0 ? flex : -1);
+        Size(rt, width, height, width < 0 ? flex : -1, height < 0 ? flex : -1);
         return rt;
     }
 
@@ -361,7 +361,7 @@ public static class UIKit
         if (onChange != null) t.onValueChanged.AddListener(onChange);
 
         if (!string.IsNullOrEmpty(label))
-            Text(row.transform, label).Size(flexW: 1f, h: 22f);
+            Text(row.transform, label).Size(flex: 1f, height: 22f);
         return t;
     }
 
@@ -439,7 +439,7 @@ public static class UIKit
         rt.Size(-1, height);
         Text(rt.transform, label, 16f, Orange).Size(labelWidth, height);
         TextMeshProUGUI v = Text(rt.transform, value);
-        v.Size(-1f, height, flexW: 1f);
+        v.Size(-1f, height, flex: 1f);
         return v;
     }
 

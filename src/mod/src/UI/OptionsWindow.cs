@@ -178,7 +178,7 @@ public static class OptionsWindow
         }
         foreach (var refresh in _refreshers) refresh();
         _window.Footer.text = KeyCapture.Active
-            ? "Press the new key for <color=#ffa13c>" + Plugin.Hotkeys.Find(h => h.Entry == KeyCapture.Target).Title + "</color>. Esc cancels, Backspace removes the key."
+            ? "Press the new key for <color=#ffa13c>" + Plugin.Hotkeys.Find(h => h.Key == KeyCapture.Target).Name + "</color>. Esc cancels, Backspace removes the key."
             : "Everything here is saved to BepInEx\\config\\jalranex.valheim.storagemaster.cfg";
     }
 
