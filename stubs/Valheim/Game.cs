@@ -59,8 +59,8 @@ public class MessageHud : MonoBehaviour
 {
     public enum MessageType
     {
-        TopLeft = 1,
-        Center = 2,
+        TopLeft,
+        Center,
     }
 
     public static MessageHud instance;

@@ -52,8 +52,9 @@ public class Inventory
         return null;
     }
 
-    // Tops up stacks of the same kind, then takes the first empty slot (top row first, left to
-    // right). What does not fit stays in item.m_stack, and the answer is false.
+    // Tops up stacks of the same kind, then fills empty slots (top row first, left to right) with
+    // full stacks. When all of it went onto stacks the item is not added and keeps its m_stack;
+    // what does not fit stays in item.m_stack, and the answer is false.
     public bool AddItem(ItemDrop.ItemData item)
     {
         int left = item.m_stack;
