@@ -49,6 +49,7 @@ namespace StorageMaster.Example
             ["$piece_chest"] = "Chest",
             ["$piece_chestwood"] = "Wood chest",
             ["$piece_container_open"] = "Open",
+            ["$piece_container_empty"] = "Empty",
             ["$KEY_Use"] = "E",
         };
 
@@ -237,6 +238,9 @@ namespace StorageMaster.Example
                 case "drag":
                     Drag(a[1], float.Parse(a[2]), float.Parse(a[3]));
                     return true;
+                case "hover" when a.Length > 2:
+                    Slot(a, true);
+                    return true;
                 case "hover":
                     Out.WriteLine(Regex.Replace(Localization.instance.Localize(Chests[a[1]].GetHoverText()), "<[^>]+>", ""));
                     return true;
@@ -339,7 +343,10 @@ namespace StorageMaster.Example
 
         private void Click(string path)
         {
-            GameObject target = Find(path).FirstOrDefault(g => g.GetComponent<Selectable>() != null);
+            // NAME#N: the Nth of the buttons that match.
+            Match nth = Regex.Match(path, @"^(.+)#(\d+)$");
+            GameObject target = Find(nth.Success ? nth.Groups[1].Value : path).Where(g => g.GetComponent<Selectable>() != null)
+                .ElementAtOrDefault(nth.Success ? int.Parse(nth.Groups[2].Value) - 1 : 0);
             if (target == null)
             {
                 Out.WriteLine("no such button: " + path);
@@ -379,7 +386,7 @@ namespace StorageMaster.Example
             target.GetComponent<IEndDragHandler>()?.OnEndDrag(Pointer(start + new Vector2(dx, dy)));
         }
 
-        private void Slot(string[] a)
+        private void Slot(string[] a, bool hover = false)
         {
             int at = a[1] == "card" ? 3 : 2;
             InventoryGrid grid = a[1] switch
@@ -395,6 +402,12 @@ namespace StorageMaster.Example
             if (element == null)
             {
                 Out.WriteLine("no such slot: " + string.Join(" ", a.Skip(1)));
+                return;
+            }
+            if (hover)
+            {
+                element.GetComponent<UITooltip>().OnHoverStart(element.gameObject);
+                Out.WriteLine(UITooltip.Current);
                 return;
             }
             bool right = a.Length > at + 2 && a[at + 2] == "right";
