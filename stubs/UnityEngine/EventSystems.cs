@@ -22,10 +22,6 @@ namespace UnityEngine.Events
 
         public void AddListener(UnityAction call) => m_Calls.Add(call);
 
-        public void RemoveListener(UnityAction call) => m_Calls.RemoveAll(c => c.Equals(call));
-
-        public void RemoveAllListeners() => m_Calls.Clear();
-
         // Over a copy, so a listener may add or remove listeners.
         public void Invoke()
         {
@@ -43,10 +39,6 @@ namespace UnityEngine.Events
 
         public void AddListener(UnityAction<T0> call) => m_Calls.Add(call);
 
-        public void RemoveListener(UnityAction<T0> call) => m_Calls.RemoveAll(c => c.Equals(call));
-
-        public void RemoveAllListeners() => m_Calls.Clear();
-
         public void Invoke(T0 arg0)
         {
             foreach (UnityAction<T0> call in m_Calls.ToArray())
@@ -59,36 +51,32 @@ namespace UnityEngine.Events
 
 namespace UnityEngine.EventSystems
 {
-    public interface IEventSystemHandler
-    {
-    }
-
-    public interface IPointerClickHandler : IEventSystemHandler
+    public interface IPointerClickHandler
     {
         void OnPointerClick(PointerEventData eventData);
     }
 
-    public interface IBeginDragHandler : IEventSystemHandler
+    public interface IBeginDragHandler
     {
         void OnBeginDrag(PointerEventData eventData);
     }
 
-    public interface IDragHandler : IEventSystemHandler
+    public interface IDragHandler
     {
         void OnDrag(PointerEventData eventData);
     }
 
-    public interface IEndDragHandler : IEventSystemHandler
+    public interface IEndDragHandler
     {
         void OnEndDrag(PointerEventData eventData);
     }
 
-    public interface ISelectHandler : IEventSystemHandler
+    public interface ISelectHandler
     {
         void OnSelect(BaseEventData eventData);
     }
 
-    public interface IDeselectHandler : IEventSystemHandler
+    public interface IDeselectHandler
     {
         void OnDeselect(BaseEventData eventData);
     }
@@ -105,8 +93,7 @@ namespace UnityEngine.EventSystems
         public enum InputButton
         {
             Left = 0,
-            Right = 1,
-            Middle = 2
+            Right = 1
         }
 
         public PointerEventData(EventSystem eventSystem) : base(eventSystem)

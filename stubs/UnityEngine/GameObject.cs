@@ -12,10 +12,6 @@ namespace UnityEngine
         private bool m_ActiveSelf = true;
         internal bool m_DontDestroyOnLoad;
 
-        public GameObject() : this("New Game Object")
-        {
-        }
-
         // A RectTransform (or other Transform) in the list replaces the plain Transform.
         public GameObject(string name, params Type[] components)
         {
@@ -117,14 +113,6 @@ namespace UnityEngine
 
         internal Component AddComponentCore(Type type)
         {
-            if (type == null || !typeof(Component).IsAssignableFrom(type) || type.IsAbstract)
-            {
-                throw new ArgumentException("AddComponent needs a concrete Component type, not " + type);
-            }
-            if (typeof(Transform).IsAssignableFrom(type))
-            {
-                throw new ArgumentException("A GameObject has one Transform, made with it.");
-            }
             if (m_Destroyed)
             {
                 throw new InvalidOperationException("The GameObject " + name + " has been destroyed.");
@@ -147,18 +135,6 @@ namespace UnityEngine
             return default;
         }
 
-        public Component GetComponent(Type type)
-        {
-            foreach (Component c in m_Components)
-            {
-                if (type.IsInstanceOfType(c))
-                {
-                    return c;
-                }
-            }
-            return null;
-        }
-
         public T[] GetComponents<T>()
         {
             var found = new List<T>();
@@ -179,7 +155,7 @@ namespace UnityEngine
         }
 
         // Self first, then the children depth first.
-        public T[] GetComponentsInChildren<T>(bool includeInactive = false)
+        public T[] GetComponentsInChildren<T>(bool includeInactive)
         {
             var found = new List<T>();
             CollectInChildren(found, includeInactive);
@@ -212,11 +188,11 @@ namespace UnityEngine
         }
 
         // Self first, then each parent.
-        public T GetComponentInParent<T>(bool includeInactive = false)
+        public T GetComponentInParent<T>()
         {
             for (Transform t = transform; !(t is null); t = t.m_Parent)
             {
-                if (!includeInactive && !t.m_GameObject.activeInHierarchy)
+                if (!t.m_GameObject.activeInHierarchy)
                 {
                     continue;
                 }
@@ -232,10 +208,6 @@ namespace UnityEngine
         // Detached from its parent, then it, its components and its children are gone.
         internal override void DestroyNow()
         {
-            if (m_Destroyed)
-            {
-                return;
-            }
             Transform parent = transform.m_Parent;
             if (!(parent is null))
             {
@@ -272,43 +244,29 @@ namespace UnityEngine
             return m_GameObject.GetComponent<T>();
         }
 
-        public Component GetComponent(Type type)
-        {
-            return m_GameObject.GetComponent(type);
-        }
-
-        public T[] GetComponents<T>()
-        {
-            return m_GameObject.GetComponents<T>();
-        }
-
         public bool TryGetComponent<T>(out T component)
         {
             return m_GameObject.TryGetComponent(out component);
         }
 
-        public T GetComponentInChildren<T>(bool includeInactive = false)
+        public T GetComponentInChildren<T>(bool includeInactive)
         {
             return m_GameObject.GetComponentInChildren<T>(includeInactive);
         }
 
-        public T[] GetComponentsInChildren<T>(bool includeInactive = false)
+        public T[] GetComponentsInChildren<T>(bool includeInactive)
         {
             return m_GameObject.GetComponentsInChildren<T>(includeInactive);
         }
 
-        public T GetComponentInParent<T>(bool includeInactive = false)
+        public T GetComponentInParent<T>()
         {
-            return m_GameObject.GetComponentInParent<T>(includeInactive);
+            return m_GameObject.GetComponentInParent<T>();
         }
 
         // Destroying a component takes it off its GameObject; a Transform goes only with its GameObject.
         internal override void DestroyNow()
         {
-            if (m_Destroyed)
-            {
-                return;
-            }
             if (this is Transform)
             {
                 Debug.LogError("Can't destroy the Transform of " + name + "; destroy the GameObject instead.");

@@ -104,12 +104,10 @@ namespace UnityEngine
     {
         public static int frameCount { get; internal set; }
         public static float time { get; internal set; }
-        public static float deltaTime => Engine.DeltaTime;
     }
 
     public static class Debug
     {
-        public static void Log(object message) => Console.Error.WriteLine(message);
         public static void LogWarning(object message) => Console.Error.WriteLine("Warning: " + message);
         public static void LogError(object message) => Console.Error.WriteLine("Error: " + message);
         public static void LogException(Exception exception) => Console.Error.WriteLine("Exception: " + exception);

@@ -16,8 +16,7 @@ namespace UnityEngine
 
     public enum FindObjectsSortMode
     {
-        None,
-        InstanceID
+        None
     }
 
     public class Object
@@ -79,11 +78,6 @@ namespace UnityEngine
         public static bool operator !=(Object a, Object b)
         {
             return !(a == b);
-        }
-
-        public static implicit operator bool(Object obj)
-        {
-            return !IsNull(obj);
         }
 
         public override bool Equals(object other)
@@ -173,19 +167,6 @@ namespace UnityEngine
         public static void DontDestroyOnLoad(Object target)
         {
             GameObject go = target as GameObject;
-            if (go is null && target is Component c)
-            {
-                go = c.gameObject;
-            }
-            if (go == null)
-            {
-                return;
-            }
-            if (!(go.transform.parent is null))
-            {
-                Debug.LogWarning("DontDestroyOnLoad only works for root GameObjects: " + go.name);
-                return;
-            }
             go.m_DontDestroyOnLoad = true;
         }
 
@@ -208,17 +189,7 @@ namespace UnityEngine
             return found.ToArray();
         }
 
-        public static T Instantiate<T>(T original) where T : Object
-        {
-            return Instantiate(original, null, true);
-        }
-
-        public static T Instantiate<T>(T original, Transform parent) where T : Object
-        {
-            return Instantiate(original, parent, false);
-        }
-
-        // Copies a GameObject (or a component's GameObject) with its children and components.
+        // Copies a GameObject with its children and components.
         public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object
         {
             if (original == null)
@@ -226,23 +197,11 @@ namespace UnityEngine
                 throw new ArgumentException("The Object you want to instantiate is null.");
             }
             GameObject source = original as GameObject;
-            if (source is null && original is Component c)
-            {
-                source = c.gameObject;
-            }
-            if (source is null)
-            {
-                throw new NotSupportedException("The stand-in only instantiates GameObjects and components.");
-            }
 
             var map = new Dictionary<Object, Object>();
             GameObject copy = Cloner.CopyTree(source, map);
             copy.name = source.name + "(Clone)";
-            copy.transform.SetParentCore(parent, false);
-            if (worldPositionStays)
-            {
-                copy.transform.PlaceInWorld(source.transform.position, source.transform.lossyScale);
-            }
+            copy.transform.SetParentCore(parent);
             copy.SyncTree();
             return (T)map[original];
         }
@@ -277,7 +236,7 @@ namespace UnityEngine
             pairs.Add(new KeyValuePair<Component, Component>(source.transform, copy.transform));
             if (!(parent is null))
             {
-                copy.transform.SetParentCore(parent, false);
+                copy.transform.SetParentCore(parent);
             }
             foreach (Component c in source.m_Components)
             {
@@ -412,17 +371,9 @@ namespace UnityEngine
 
     public class Sprite : Object
     {
-        public Sprite(string name = "")
-        {
-            this.name = name;
-        }
     }
 
     public class Material : Object
     {
-        public Material(string name = "")
-        {
-            this.name = name;
-        }
     }
 }

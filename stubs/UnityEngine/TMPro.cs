@@ -12,17 +12,10 @@ namespace TMPro
     public enum TextAlignmentOptions
     {
         TopLeft = 257,
-        Top = 258,
-        TopRight = 260,
         Left = 513,
         Center = 514,
-        Right = 516,
-        BottomLeft = 1025,
-        Bottom = 1026,
         BottomRight = 1028,
-        MidlineLeft = 4097,
-        Midline = 4098,
-        MidlineRight = 4100
+        MidlineLeft = 4097
     }
 
     public enum TextWrappingModes
@@ -40,10 +33,6 @@ namespace TMPro
 
     public class TMP_FontAsset : UnityEngine.Object
     {
-        public TMP_FontAsset(string name = "")
-        {
-            this.name = name;
-        }
     }
 
     public abstract class TMP_Text : Graphic
@@ -77,8 +66,7 @@ namespace TMPro
         public enum ContentType
         {
             Standard = 0,
-            IntegerNumber = 2,
-            DecimalNumber = 3
+            IntegerNumber = 2
         }
 
         [Serializable]
@@ -281,8 +269,6 @@ namespace TMPro
             {
                 case ContentType.IntegerNumber:
                     return digit || (ch == '-' && before.Length == 0);
-                case ContentType.DecimalNumber:
-                    return digit || (ch == '-' && before.Length == 0) || (ch == '.' && before.IndexOf('.') < 0);
                 default:
                     return !char.IsControl(ch);
             }

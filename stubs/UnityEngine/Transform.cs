@@ -16,20 +16,6 @@ namespace UnityEngine
         public Transform parent
         {
             get => m_Parent;
-            set => SetParent(value, true);
-        }
-
-        public Transform root
-        {
-            get
-            {
-                Transform t = this;
-                while (!(t.m_Parent is null))
-                {
-                    t = t.m_Parent;
-                }
-                return t;
-            }
         }
 
         public int childCount => m_Children.Count;
@@ -45,16 +31,16 @@ namespace UnityEngine
             return m_Children.ToArray().GetEnumerator();
         }
 
-        // worldPositionStays keeps the world position and scale; otherwise the local values stay.
-        public void SetParent(Transform parent, bool worldPositionStays = true)
+        // The local values stay (every caller passes worldPositionStays false).
+        public void SetParent(Transform parent, bool worldPositionStays)
         {
-            if (SetParentCore(parent, worldPositionStays))
+            if (SetParentCore(parent))
             {
                 m_GameObject.SyncTree();
             }
         }
 
-        internal bool SetParentCore(Transform parent, bool worldPositionStays)
+        internal bool SetParentCore(Transform parent)
         {
             if (ReferenceEquals(parent, m_Parent))
             {
@@ -68,8 +54,6 @@ namespace UnityEngine
                     return false;
                 }
             }
-            Vector3 world = position;
-            Vector3 scale = lossyScale;
             if (!(m_Parent is null))
             {
                 m_Parent.m_Children.Remove(this);
@@ -79,17 +63,7 @@ namespace UnityEngine
             {
                 parent.m_Children.Add(this);
             }
-            if (worldPositionStays)
-            {
-                PlaceInWorld(world, scale);
-            }
             return true;
-        }
-
-        internal void PlaceInWorld(Vector3 world, Vector3 scale)
-        {
-            localScale = Divide(scale, m_Parent is null ? Vector3.one : m_Parent.lossyScale);
-            position = world;
         }
 
         public int GetSiblingIndex()
@@ -298,11 +272,6 @@ namespace UnityEngine
         // Bottom-left, top-left, top-right, bottom-right, in world space.
         public void GetWorldCorners(Vector3[] corners)
         {
-            if (corners == null || corners.Length < 4)
-            {
-                Debug.LogError("GetWorldCorners needs an array of 4.");
-                return;
-            }
             Rect r = rect;
             corners[0] = TransformPoint(new Vector3(r.xMin, r.yMin));
             corners[1] = TransformPoint(new Vector3(r.xMin, r.yMax));

@@ -20,9 +20,7 @@ namespace UnityEngine.UI
         public enum Type
         {
             Simple,
-            Sliced,
-            Tiled,
-            Filled
+            Sliced
         }
 
         [field: SerializeField] public Sprite sprite { get; set; }
@@ -35,17 +33,13 @@ namespace UnityEngine.UI
     {
         public Color normalColor { get; set; }
         public Color highlightedColor { get; set; }
-        public Color pressedColor { get; set; }
         public Color selectedColor { get; set; }
-        public Color disabledColor { get; set; }
 
         public static ColorBlock defaultColorBlock => new ColorBlock
         {
             normalColor = new Color(1f, 1f, 1f),
             highlightedColor = new Color(0.96f, 0.96f, 0.96f),
-            pressedColor = new Color(0.78f, 0.78f, 0.78f),
-            selectedColor = new Color(0.96f, 0.96f, 0.96f),
-            disabledColor = new Color(0.78f, 0.78f, 0.78f, 0.5f)
+            selectedColor = new Color(0.96f, 0.96f, 0.96f)
         };
     }
 
@@ -146,9 +140,7 @@ namespace UnityEngine.UI
         public enum Direction
         {
             LeftToRight,
-            RightToLeft,
-            BottomToTop,
-            TopToBottom
+            BottomToTop
         }
 
         [Serializable]
@@ -164,7 +156,6 @@ namespace UnityEngine.UI
     {
         public enum MovementType
         {
-            Unrestricted,
             Elastic,
             Clamped
         }
@@ -172,7 +163,6 @@ namespace UnityEngine.UI
         public enum ScrollbarVisibility
         {
             Permanent,
-            AutoHide,
             AutoHideAndExpandViewport
         }
 
@@ -237,11 +227,9 @@ namespace UnityEngine.UI
         public enum FitMode
         {
             Unconstrained,
-            MinSize,
             PreferredSize
         }
 
-        [field: SerializeField] public FitMode horizontalFit { get; set; }
         [field: SerializeField] public FitMode verticalFit { get; set; }
     }
 }

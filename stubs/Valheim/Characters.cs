@@ -68,7 +68,7 @@ public class Humanoid : Character
 
     // Takes the ItemDrop's item when all of it fits, and removes the drop from the world.
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public bool Pickup(GameObject go, bool autoequip = true, bool autoPickupDelay = true)
+    public bool Pickup(GameObject go, bool autoequip, bool autoPickupDelay)
     {
         if (go == null || IsTeleporting())
         {

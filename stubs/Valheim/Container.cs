@@ -46,7 +46,7 @@ public class ZDO
         m_uid = new ZDOID(ZNet.GetUID(), ++s_nextID);
     }
 
-    public string GetString(string name, string defaultValue = "")
+    public string GetString(string name, string defaultValue)
     {
         return m_strings.TryGetValue(name, out string value) ? value : defaultValue;
     }
@@ -56,7 +56,7 @@ public class ZDO
         m_strings[name] = value;
     }
 
-    public int GetInt(string name, int defaultValue = 0)
+    public int GetInt(string name, int defaultValue)
     {
         return m_ints.TryGetValue(name, out int value) ? value : defaultValue;
     }
@@ -112,7 +112,6 @@ public class Container : MonoBehaviour
     public enum PrivacySetting
     {
         Private,
-        Group,
         Public,
     }
 
@@ -303,7 +302,7 @@ public class PrivateArea : MonoBehaviour
     public long m_creator;
     public List<long> m_permitted = new List<long>();
 
-    public static bool CheckAccess(Vector3 point, float radius = 0f, bool flash = true, bool wardCheck = false)
+    public static bool CheckAccess(Vector3 point, float radius, bool flash, bool wardCheck)
     {
         long playerID = Game.instance != null ? Game.instance.GetPlayerProfile().GetPlayerID() : 0L;
         foreach (PrivateArea area in Object.FindObjectsByType<PrivateArea>(FindObjectsSortMode.None))

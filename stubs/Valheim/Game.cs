@@ -217,22 +217,10 @@ public class UITooltip : MonoBehaviour
     public GameObject m_tooltipPrefab;
     public RectTransform m_anchor;
 
-    private static UITooltip s_shownBy;
-
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnHoverStart(GameObject go)
     {
         string text = Localization.instance.Localize(m_text);
         Current = string.IsNullOrEmpty(m_topic) ? text : Localization.instance.Localize(m_topic) + "\n" + text;
-        s_shownBy = this;
-    }
-
-    public void OnHoverExit()
-    {
-        if (s_shownBy == this)
-        {
-            Current = null;
-            s_shownBy = null;
-        }
     }
 }

@@ -10,19 +10,12 @@ public class Inventory
     public int m_height;
     public Action m_onChanged;
 
-    private readonly string m_name;
     private readonly List<ItemDrop.ItemData> m_inventory = new List<ItemDrop.ItemData>();
 
     public Inventory(string name, Sprite bkg, int w, int h)
     {
-        m_name = name;
         m_width = w;
         m_height = h;
-    }
-
-    public string GetName()
-    {
-        return m_name;
     }
 
     public List<ItemDrop.ItemData> GetAllItems()

@@ -20,7 +20,6 @@ public class InventoryGui : MonoBehaviour
     public TextMeshProUGUI m_containerName;
     public TextMeshProUGUI m_containerWeight;
     public Button m_takeAllButton;
-    public Button m_stackAllButton;
     public RectTransform m_crafting;
     public Button m_craftButton;
     public Button m_tabCraft;
@@ -264,7 +263,7 @@ public class InventoryGui : MonoBehaviour
         Fill(m_containerName.rectTransform, 0f);
         m_containerGrid = MakeGrid(m_container, "ContainerGrid", 10f, 56f, elementPrefab, true);
         m_takeAllButton = MakeButton(m_container, "TakeAll", "Take all", 10f, 346f, 160f, 44f, OnTakeAll);
-        m_stackAllButton = MakeButton(m_container, "StackAll", "Place stacks", 180f, 346f, 160f, 44f, OnStackAll);
+        MakeButton(m_container, "StackAll", "Place stacks", 180f, 346f, 160f, 44f, OnStackAll);
         MakeBox(m_container, "Weight", new Vector2(1f, 0f), new Vector2(-50f, 42f), out m_containerWeight);
         m_container.gameObject.SetActive(false);
     }
