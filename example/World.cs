@@ -21,6 +21,9 @@ namespace StorageMaster.Example
     {
         public const long OtherPlayer = 999;
 
+        // What the Storage window draws over a slot it lights.
+        private const string Highlight = "StorageMaster_Highlight";
+
         // The game's items: what a command calls them, their name in the game, stack size, type and weight.
         public static readonly Dictionary<string, (string Name, string English, int Stack, ItemType Type, float Weight)> Items =
             new Dictionary<string, (string, string, int, ItemType, float)>
@@ -50,6 +53,7 @@ namespace StorageMaster.Example
             ["$piece_chestwood"] = "Wood chest",
             ["$piece_container_open"] = "Open",
             ["$piece_container_empty"] = "Empty",
+            ["$piece_noaccess"] = "No access",
             ["$KEY_Use"] = "E",
         };
 
@@ -341,12 +345,17 @@ namespace StorageMaster.Example
             return (corners[0] + corners[2]) / 2f;
         }
 
+        // NAME#N: the Nth of the matching objects that hold a T.
+        private GameObject Nth<T>(string path)
+        {
+            Match nth = Regex.Match(path, @"^(.+)#(\d+)$");
+            return Find(nth.Success ? nth.Groups[1].Value : path).Where(g => g.GetComponent<T>() != null)
+                .ElementAtOrDefault(nth.Success ? int.Parse(nth.Groups[2].Value) - 1 : 0);
+        }
+
         private void Click(string path)
         {
-            // NAME#N: the Nth of the buttons that match.
-            Match nth = Regex.Match(path, @"^(.+)#(\d+)$");
-            GameObject target = Find(nth.Success ? nth.Groups[1].Value : path).Where(g => g.GetComponent<Selectable>() != null)
-                .ElementAtOrDefault(nth.Success ? int.Parse(nth.Groups[2].Value) - 1 : 0);
+            GameObject target = Nth<Selectable>(path);
             if (target == null)
             {
                 Out.WriteLine("no such button: " + path);
@@ -360,7 +369,7 @@ namespace StorageMaster.Example
 
         private void Type(string path, string text)
         {
-            GameObject box = Find(path).FirstOrDefault(g => g.GetComponent<TMP_InputField>() != null);
+            GameObject box = Nth<TMP_InputField>(path);
             if (box == null)
             {
                 Out.WriteLine("no such text box: " + path);
@@ -431,7 +440,7 @@ namespace StorageMaster.Example
                 for (int x = 0; x < inventory.GetWidth(); x++)
                 {
                     ItemDrop.ItemData item = inventory.GetItemAt(x, y);
-                    string cell = item == null ? "." : Short(item) + (item.m_shared.m_maxStackSize > 1 ? " " + item.m_stack : "");
+                    string cell = Cell(item);
                     if (mine && item != null && Player.IsItemEquiped(item))
                     {
                         cell += " (E)";
@@ -446,7 +455,39 @@ namespace StorageMaster.Example
             }
         }
 
-        /// <summary>Each open window's active texts, buttons, tick boxes and text boxes, by name.</summary>
+        private static string Cell(ItemDrop.ItemData item)
+        {
+            return item == null ? "." : Short(item) + (item.m_shared.m_maxStackSize > 1 ? " " + item.m_stack : "");
+        }
+
+        /// <summary>A grid's shown slots, a row a line: "(lit)" where a highlight is drawn over the slot,
+        /// "(faint)" where the item's icon is drawn faint.</summary>
+        private void ShowGrid(InventoryGrid grid)
+        {
+            Inventory inventory = grid.GetInventory();
+            List<IGrouping<int, InventoryElement>> rows = grid.m_elements.Where(e => e != null && e.gameObject.activeSelf).GroupBy(e => e.Position.y).ToList();
+            Out.WriteLine($"  {grid.name} ({inventory.GetWidth()}x{rows.Count}):");
+            foreach (IGrouping<int, InventoryElement> row in rows)
+            {
+                Out.WriteLine("    " + string.Join("|", row.Select(e =>
+                {
+                    ItemDrop.ItemData item = inventory.GetItemAt(e.Position.x, e.Position.y);
+                    string cell = Cell(item);
+                    Transform mark = e.transform.Find(Highlight);
+                    if (mark != null && mark.gameObject.activeSelf)
+                    {
+                        cell += " (lit)";
+                    }
+                    if (item != null && e.m_icon.color.a < 1f)
+                    {
+                        cell += " (faint)";
+                    }
+                    return cell.PadRight(14);
+                })).TrimEnd());
+            }
+        }
+
+        /// <summary>Each open window's active texts, buttons, tick boxes, text boxes and grids, by name.</summary>
         private void Ui()
         {
             foreach (Transform window in Screen)
@@ -465,8 +506,16 @@ namespace StorageMaster.Example
             foreach (Transform child in t)
             {
                 GameObject go = child.gameObject;
-                if (!go.activeSelf || go.GetComponent<InventoryGrid>() != null)
+                if (!go.activeSelf)
                 {
+                    continue;
+                }
+                if (go.GetComponent<InventoryGrid>() is InventoryGrid grid)
+                {
+                    if (grid.GetInventory() != null)
+                    {
+                        ShowGrid(grid);
+                    }
                     continue;
                 }
                 if (go.GetComponent<TMP_InputField>() is TMP_InputField box)

@@ -45,8 +45,9 @@ public class Inventory
         return null;
     }
 
-    // Tops up stacks of the same kind, then fills empty slots (top row first, left to right) with
-    // full stacks. When all of it went onto stacks the item is not added and keeps its m_stack;
+    // Tops up stacks of the same kind, then fills empty slots with full stacks: weapons, tools, shields
+    // and utility items from the top row down, everything else from the bottom row up (left to right
+    // in a row). When all of it went onto stacks the item is not added and keeps its m_stack;
     // what does not fit stays in item.m_stack, and the answer is false.
     public bool AddItem(ItemDrop.ItemData item)
     {
@@ -76,7 +77,7 @@ public class Inventory
         int max = Math.Max(1, item.m_shared.m_maxStackSize);
         while (left > 0)
         {
-            Vector2i slot = FindEmptySlot();
+            Vector2i slot = FindEmptySlot(TopFirst(item));
             if (slot.x < 0)
             {
                 break;
@@ -193,7 +194,7 @@ public class Inventory
 
     public bool HaveEmptySlot()
     {
-        return FindEmptySlot().x >= 0;
+        return FindEmptySlot(true).x >= 0;
     }
 
     public float GetTotalWeight()
@@ -271,10 +272,30 @@ public class Inventory
         Changed();
     }
 
-    private Vector2i FindEmptySlot()
+    private static bool TopFirst(ItemDrop.ItemData item)
     {
-        for (int y = 0; y < m_height; y++)
+        switch (item.m_shared.m_itemType)
         {
+            case ItemDrop.ItemData.ItemType.OneHandedWeapon:
+            case ItemDrop.ItemData.ItemType.TwoHandedWeapon:
+            case ItemDrop.ItemData.ItemType.TwoHandedWeaponLeft:
+            case ItemDrop.ItemData.ItemType.Bow:
+            case ItemDrop.ItemData.ItemType.Torch:
+            case ItemDrop.ItemData.ItemType.Tool:
+            case ItemDrop.ItemData.ItemType.Shield:
+            case ItemDrop.ItemData.ItemType.Utility:
+                return true;
+            default:
+                return false;
+        }
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private Vector2i FindEmptySlot(bool topFirst)
+    {
+        for (int row = 0; row < m_height; row++)
+        {
+            int y = topFirst ? row : m_height - 1 - row;
             for (int x = 0; x < m_width; x++)
             {
                 if (GetItemAt(x, y) == null)
@@ -286,6 +307,7 @@ public class Inventory
         return new Vector2i(-1, -1);
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private int EmptySlots()
     {
         int empty = 0;

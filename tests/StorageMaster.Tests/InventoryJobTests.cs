@@ -41,7 +41,7 @@ namespace StorageMaster.Tests
                 + "key LeftShift+F4\nclick Quick stack\nclick Sort chest");
             Assert.Equal(3, output.Split("» Put down the item you are holding first").Length - 1);
             Assert.Equal(". . . stone5", Row(world.Inventory, 2));
-            Assert.Equal("stone1", Row(world.Chests["A"].GetInventory(), 0));
+            Assert.Equal("stone1", Row(world.Chests["A"].GetInventory(), 1));
 
             Assert.Contains("» Inventory sorted", world.Play("slot inventory 3 2\nkey LeftShift+F4"));
             Assert.Equal("stone5", Row(world.Inventory, 1));
@@ -132,7 +132,7 @@ namespace StorageMaster.Tests
                 Assert.Equal("stone5 wood5", Row(world.Inventory, 1));
 
                 world.Play("give meat 3 5 3\npickup resin 5");
-                Assert.Equal("meat3 stone5 wood5", Row(world.Inventory, 1));
+                Assert.Equal("meat3 resin5 stone5 wood5", Row(world.Inventory, 1));
 
                 Plugin.AutoSortKey.Value = new KeyboardShortcut(KeyCode.F7);
                 Assert.Contains("» Auto-sort on pickup: OFF", world.Play("key F7"));
@@ -159,8 +159,8 @@ namespace StorageMaster.Tests
             Assert.Equal("» Quick stacked 30 items into 2 chests\n» No nearby chest holds any of your items\n", output);
             Assert.Equal("wood30", Row(world.Inventory, 0));
             Assert.Equal(". . . . meat5", Row(world.Inventory, 1));
-            Assert.Equal("wood25", Row(world.Chests["A"].GetInventory(), 0));
-            Assert.Equal("stone11", Row(world.Chests["B"].GetInventory(), 0));
+            Assert.Equal("wood25", Row(world.Chests["A"].GetInventory(), 1));
+            Assert.Equal("stone11", Row(world.Chests["B"].GetInventory(), 1));
         }
 
         [Fact]
@@ -184,7 +184,8 @@ namespace StorageMaster.Tests
                 Assert.Equal("", Row(world.Inventory, 0));
                 Assert.Equal(". . . . . . shield", Row(world.Inventory, 1));
                 Assert.Equal(". raspberries9 meat5 resin7 arrows40 trophy3 stone10", Row(world.Inventory, 2));
-                Assert.Equal("wood31 shield raspberries1", Row(world.Chests["A"].GetInventory(), 0));
+                Assert.Equal("shield", Row(world.Chests["A"].GetInventory(), 0));
+                Assert.Equal("wood31 raspberries1", Row(world.Chests["A"].GetInventory(), 1));
                 Assert.Equal(new[] { 1, 1, 1, 1, 1 }, "CDEGH".Select(c => world.Chests[c.ToString()].GetInventory().CountItems(null)));
             }
             finally
@@ -206,7 +207,8 @@ namespace StorageMaster.Tests
             Assert.Equal(". . . . . . shield", Row(world.Inventory, 1));
             Assert.Equal(". stone9", Row(world.Inventory, 2));
             Assert.Equal("wood7", Row(world.Inventory, 4));
-            Assert.Equal("wood35 shield stone1", Row(world.Chests["A"].GetInventory(), 0));
+            Assert.Equal("shield", Row(world.Chests["A"].GetInventory(), 0));
+            Assert.Equal("wood35 stone1", Row(world.Chests["A"].GetInventory(), 1));
         }
 
         [Fact]

@@ -46,7 +46,7 @@ namespace StorageMaster.Tests
             Assert.Contains("unknown command: fly away", output);
             Assert.Contains("no such button: No such thing", output);
             Assert.Matches(@"inventory \(8x6\):\n.*\n  stone 10 +\|wood 45 +\|\.", output);
-            Assert.Matches(@"chest A \(5x2\):\n  wood 5 ", output);
+            Assert.Matches(@"chest A \(5x2\):\n.*\n  wood 5 ", output);
             Assert.Contains("button btn_Sort: \"Sort\"", output);
         }
     }

@@ -109,7 +109,7 @@ namespace StorageMaster.Tests
             World world = Open("give wood 20 0 1\ngive sword 1 0 2\nequip 0 2\ngive key 1 1 2\nchest A 3\nput A stone 5");
             string output = world.Play("slot storage 0 2\nslot storage 1 2\nslot card 1 4 1\nkey Escape\n"
                 + "hold LeftShift\nslot storage 0 1\nrelease LeftShift\nslot card 1 4 1\nslot card 1 4 1\nslot storage 2 1\n"
-                + "hold LeftControl\nslot card 1 0 0\nrelease LeftControl\nhold LeftAlt\nslot storage 7 3\nrelease LeftAlt");
+                + "hold LeftControl\nslot card 1 0 1\nrelease LeftControl\nhold LeftAlt\nslot storage 7 3\nrelease LeftAlt");
 
             Assert.Contains("» Unequip it first", output);
             Assert.Contains("» Slot locked", output);
@@ -140,7 +140,7 @@ namespace StorageMaster.Tests
             {
                 world.Inventory.AddItem(world.Item("sword", 1));
             }
-            Assert.Contains("» Inventory full", world.Play("hold LeftControl\nslot card 2 0 0\nrelease LeftControl"));
+            Assert.Contains("» Inventory full", world.Play("hold LeftControl\nslot card 2 0 1\nrelease LeftControl"));
             StorageWindow.Close();
         }
 
@@ -148,17 +148,17 @@ namespace StorageMaster.Tests
         public void RightClick_ChoosesAKindAndLightsItUp_GatherHereBringsItIn_NothingChosenSaysSo_SkipDisablesIt()
         {
             World world = Open("give wood 20 0 1\nchest A 3\nchest B 8\nput A wood 10\nput B stone 5\nput B wood 30");
-            string ui = world.Play("slot card 2 1 0 right\nui");
+            string ui = world.Play("slot card 2 1 1 right\nui");
 
             Assert.Contains("text: Wood\n  text: 40 in 2 chests, 20 on you.", ui);
-            Assert.True(Lit(Slot(Grid(world, 1), 0, 0)) && Lit(Slot(Grid(world, 0), 0, 1)));
-            Assert.False(Lit(Slot(Grid(world, 2), 0, 0)));
+            Assert.True(Lit(Slot(Grid(world, 1), 0, 1)) && Lit(Slot(Grid(world, 0), 0, 1)));
+            Assert.False(Lit(Slot(Grid(world, 2), 0, 1)));
 
             Assert.Contains("» Gathered 30 Wood\n", world.Play("click card 1/Gather here"));
             Assert.Contains("» Gathered 20 Wood\n", world.Play("click Also gather from my inventory (not hotbar or locked slots)\nclick card 1/Gather here"));
             Assert.Equal(60, Count(world, "A", "wood"));
 
-            string output = world.Play("slot card 1 0 0 right\nclick card 1/Gather here\nclick card 2/Skip\nui");
+            string output = world.Play("slot card 1 0 1 right\nclick card 1/Gather here\nclick card 2/Skip\nui");
             Assert.Contains("» Right-click an item first to choose what to gather", output);
             Assert.Contains("button btn_Gather here: \"Gather here\" (disabled)", output);
             StorageWindow.Close();
@@ -169,7 +169,7 @@ namespace StorageMaster.Tests
         {
             World world = Open("give wood 5 0 0\ngive wood 6 0 1\ngive wood 8 1 1\nchest A 3\nchest B 5 1 1\nchest C 7\nchest D 9\n"
                 + "put A wood 10\nput B wood 45\nput C wood 10\nput D wood 7");
-            string output = world.Play("click card 4/Skip\nslot card 1 0 0 right\nclick card 2/Gather here");
+            string output = world.Play("click card 4/Skip\nslot card 1 0 1 right\nclick card 2/Gather here");
 
             Assert.Contains("» Gathered 10 Wood\n  5 into this chest, the rest into 1 more\n", output);
             Assert.Equal(new[] { 0, 50, 15, 7 }, new[] { "A", "B", "C", "D" }.Select(c => Count(world, c, "wood")));
@@ -190,10 +190,10 @@ namespace StorageMaster.Tests
             Engine.Type("STO");
             world.Frame();
 
-            Assert.True(Lit(Slot(Grid(world, 0), 1, 1)) && Lit(Slot(Grid(world, 1), 1, 0)));
+            Assert.True(Lit(Slot(Grid(world, 0), 1, 1)) && Lit(Slot(Grid(world, 1), 1, 1)));
             Assert.False(Lit(Slot(Grid(world, 0), 0, 1)));
-            Assert.Equal(0.25f, Slot(Grid(world, 1), 0, 0).m_icon.color.a);
-            Assert.Equal(1f, Slot(Grid(world, 1), 1, 0).m_icon.color.a);
+            Assert.Equal(0.25f, Slot(Grid(world, 1), 0, 1).m_icon.color.a);
+            Assert.Equal(1f, Slot(Grid(world, 1), 1, 1).m_icon.color.a);
             StorageWindow.Close();
         }
 
@@ -206,7 +206,7 @@ namespace StorageMaster.Tests
 
             Assert.Contains("» Tidied up: 2 kinds of items brought together, all chests sorted\n  1 chest was left out: 1 in use by someone else\n", output);
             Assert.Equal(new[] { 35, 50, 2 }, new[] { "A", "B", "C" }.Select(c => Count(world, c, "stone") + Count(world, c, "wood")));
-            Assert.Equal("stone", World.Short(world.Chests["C"].GetInventory().GetItemAt(0, 0)));
+            Assert.Equal("stone", World.Short(world.Chests["C"].GetInventory().GetItemAt(0, 1)));
             Assert.Equal(new Color(0.30f, 0.06f, 0.03f, 0.40f), world.Find("card 3").Single().GetComponent<Image>().color);
 
             output = world.Play("click Sort all\nclick Quick stack");
@@ -287,7 +287,7 @@ namespace StorageMaster.Tests
             try
             {
                 World world = Open("give wood 5 0 1\nchest A 3\nput A wood 3");
-                string ui = world.Play("click Hide inventory\nslot card 1 0 0 right\nui");
+                string ui = world.Play("click Hide inventory\nslot card 1 0 1 right\nui");
 
                 Assert.False(Plugin.StorageShowInventory.Value);
                 Assert.Contains("ShowInventory = False", Host.ConfigText);
@@ -310,9 +310,9 @@ namespace StorageMaster.Tests
         {
             World world = Open("chest A 3");
             world.Inventory.AddItem(world.Item("wood", 20));
-            Assert.Equal("Wood\nWeight: 40.0\nStack: 20/50\nQuality: 1\n", world.Play("hover storage 0 0"));
+            Assert.Equal("Wood\nWeight: 40.0\nStack: 20/50\nQuality: 1\n", world.Play("hover storage 0 3"));
             world.Chests["A"].GetInventory().AddItem(world.Item("stone", 7));
-            Assert.StartsWith("Stone\nWeight: 14.0\n", world.Play("hover card 1 0 0"));
+            Assert.StartsWith("Stone\nWeight: 14.0\n", world.Play("hover card 1 0 1"));
             StorageWindow.Close();
         }
     }
