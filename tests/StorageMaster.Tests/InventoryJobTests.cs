@@ -161,6 +161,13 @@ namespace StorageMaster.Tests
             Assert.Equal(". . . . meat5", Row(world.Inventory, 1));
             Assert.Equal("wood25", Row(world.Chests["A"].GetInventory(), 1));
             Assert.Equal("stone11", Row(world.Chests["B"].GetInventory(), 1));
+
+            // A chest slow to answer is asked once, so no answer is taken for the game's own Place stacks.
+            world.Chests["A"].enabled = false;
+            world.Play("give wood 5 1 1\nkey LeftShift+F3\nkey LeftShift+F3");
+            world.Chests["A"].enabled = true;
+            Assert.Equal("» Quick stacked 5 items into 1 chest\n", world.Play("wait 1.1"));
+            Assert.Equal("wood30", Row(world.Inventory, 0));
         }
 
         [Fact]

@@ -64,6 +64,12 @@ namespace StorageMaster.Tests
                 Assert.True(StorageWindow.IsOpen);
             }
             StorageWindow.Close();
+
+            // A chest that answers after the window closed places no stacks.
+            world.Chests["A"].enabled = false;
+            world.Play("key LeftShift+F1\nkey Escape");
+            world.Chests["A"].enabled = true;
+            Assert.DoesNotContain("»", world.Play("wait 0.1"));
         }
 
         [Fact]
@@ -121,6 +127,10 @@ namespace StorageMaster.Tests
             Assert.Equal("key", World.Short(world.Inventory.GetItemAt(1, 2)));
             Assert.Equal("sword", World.Short(world.Inventory.GetItemAt(0, 2)));
             Assert.True(Locks.IsLocked(7, 3));
+
+            // Put down on a quest item in the other inventory, nothing is swapped.
+            world.Play("slot storage 2 1\nslot card 1 0 0\nslot card 1 0 0\nslot storage 1 2");
+            Assert.Equal("key", World.Short(world.Inventory.GetItemAt(1, 2)));
             StorageWindow.Close();
         }
 
@@ -179,6 +189,12 @@ namespace StorageMaster.Tests
             Assert.Contains("» Gathered 73 Wood\n  11 left elsewhere\n", output);
             Assert.Equal(new[] { 73, 0, 0, 7 }, new[] { "A", "B", "C", "D" }.Select(c => Count(world, c, "wood")));
             Assert.Equal(11, Count(world, null, "wood"));
+            StorageWindow.Close();
+
+            // Into a full chest holding none of the kind: the message says what did and didn't move.
+            world = Open("chest A 3 1 1\nchest B 5\nchest C 7\nput A stone 50\nput B wood 10\nput C wood 10");
+            output = world.Play("slot card 2 0 1 right\nclick card 1/Gather here\nclick card 1/Gather here");
+            Assert.Contains("» Gathered 10 Wood\n  0 into this chest, the rest into 1 more\n» Gathered 0 Wood\n  20 left elsewhere\n", output);
             StorageWindow.Close();
         }
 

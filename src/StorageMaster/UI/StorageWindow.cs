@@ -668,8 +668,8 @@ public static class StorageWindow
 
         // The thing being carried must still be in the holding inventory.
         if (!_heldInv.ContainsItem(_heldItem)) { ClearHeld(); return; }
-        // Quest items stay in the inventory they are in.
-        if (_heldItem.m_shared.m_questItem && inv != _heldInv) return;
+        // Quest items stay in the inventory they are in, and aren't swapped out of it either.
+        if ((_heldItem.m_shared.m_questItem || inv.GetItemAt(pos.x, pos.y)?.m_shared.m_questItem == true) && inv != _heldInv) return;
 
         // Your own worn gear can't be replaced while equipped.
         var target = inv.GetItemAt(pos.x, pos.y);
@@ -755,7 +755,7 @@ public static class StorageWindow
         var localizedName = Localization.instance.Localize(name);
         var leftElsewhere = TotalEverywhere(name, _includeMe.isOn) - target.Inv.CountItems(name);
 
-        Plugin.Show(gathered == 0
+        Plugin.Show(gathered == 0 && leftElsewhere == 0
             ? $"Nothing to gather: all {localizedName} already in place"
             : $"Gathered {gathered} {localizedName}" +
               (chestsUsed > 1 ? $"\n<size=70%>{intoFirst} into this chest, the rest into {chestsUsed - 1} more</size>" : "") +
@@ -780,7 +780,7 @@ public static class StorageWindow
     // Fills the chests of `order` in turn with `name`, each taking what fits from the chests
     // after it (and from your inventory if includeMe). Returns how many moved in all;
     // intoFirst is what reached the first chest, chestsUsed counts the chests that gained
-    // some (and the first one if it held some already).
+    // some (and the first one always).
     private static int Gather(string name, List<Card> order, bool includeMe, out int intoFirst, out int chestsUsed)
     {
         var me = Player.m_localPlayer;
@@ -816,7 +816,7 @@ public static class StorageWindow
             dest.Changed(false, false);
 
             var gainedHere = dest.CountItems(name) - beforeHere;
-            if (gainedHere > 0 || (pos == 0 && beforeHere > 0)) chestsUsed++;
+            if (gainedHere > 0 || pos == 0) chestsUsed++;
             if (pos == 0) intoFirst = gainedHere;
             sum += gainedHere;
 

@@ -15,12 +15,18 @@ namespace StorageMaster
 
         public static void Request(Container c, System.Action<bool> onAnswer)
         {
-            // The last request for a chest is the one whose answer gets used.
+            // The last request for a chest is the one whose answer gets used; while an answer is
+            // due the chest isn't asked again, so no second answer falls to the game's handler.
+            bool asked = _waiting.ContainsKey(c);
             _waiting[c] = onAnswer;
-            c.StackAll();
+            if (!asked) c.StackAll();
         }
 
-        public static void Forget(Container c) => _waiting.Remove(c);
+        // An answer still due is then dropped, not taken for the game's own Place stacks.
+        public static void Forget(Container c)
+        {
+            if (_waiting.ContainsKey(c)) _waiting[c] = _ => { };
+        }
 
         // Every container within reach, nearest first.
         public static List<Container> FindNearby(float range)
