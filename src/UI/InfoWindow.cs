@@ -53,12 +53,12 @@ namespace StorageMaster.UI
       var sb = new StringBuilder();
       foreach(var (key, name, _) in Plugin.Hotkeys)
       {
-        var shown = (int)key.Value.MainKey == 0 ? "<color=#a8a49e>not set</color>" : $"<color=#ffa13c>{KeyNames.Format(key.Value)}</color>";
+        var shown = key.Value.MainKey == KeyCode.None ? "<color=#a8a49e>not set</color>" : $"<color=#ffa13c>{KeyNames.Format(key.Value)}</color>";
         sb.Append($"{name}: {shown}\n");
       }
       sb.Append("Change them in <color=#ffa13c>Options</color> (in the menu next to your inventory).");
       _hotkeys.text = sb.ToString();
-      var o = (int)Plugin.OptionsKey.Value.MainKey == 0 ? "" : $"<color=#ffa13c>{KeyNames.Format(Plugin.OptionsKey.Value)}</color> or ";
+      var o = Plugin.OptionsKey.Value.MainKey == KeyCode.None ? "" : $"<color=#ffa13c>{KeyNames.Format(Plugin.OptionsKey.Value)}</color> or ";
       _window.Footer.text = $"Options: {o}the Options button in the menu next to your inventory";
     }
   }

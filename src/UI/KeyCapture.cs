@@ -71,15 +71,15 @@ namespace StorageMaster.UI
       Target = null;
       // A shortcut belongs to one entry only, so any other entry holding it loses it.
       var taken = "";
-      if((int)shortcut.MainKey != 0) foreach(var (e, name, _) in Plugin.Hotkeys)
+      if(shortcut.MainKey != KeyCode.None) foreach(var (e, name, _) in Plugin.Hotkeys)
       {
         if(e == entry || !KeyNames.Same(e.Value, shortcut)) continue;
         e.Value = KeyboardShortcut.Empty;
         taken = $"\n<size=70%>(removed from {name})</size>";
       }
       entry.Value = shortcut;
-      Plugin.Show($"{Plugin.Hotkeys.First(h => h.Item1 == entry).Item2}: " +
-        ((int)shortcut.MainKey == 0 ? "no key" : KeyNames.Format(shortcut)) + taken);
+      Plugin.Show($"{Plugin.Hotkeys.First(h => h.Key == entry).Name}: " +
+        (shortcut.MainKey == KeyCode.None ? "no key" : KeyNames.Format(shortcut)) + taken);
       Changed?.Invoke();
     }
   }

@@ -37,7 +37,7 @@ namespace StorageMaster.UI
       a.MainKey == b.MainKey && new HashSet<KeyCode>(a.Modifiers).SetEquals(b.Modifiers);
 
     public static string Format(KeyboardShortcut s) =>
-      (int)s.MainKey == 0 ? "—" : string.Join(" + ", s.Modifiers.Select(Name).Concat(new[] { Name(s.MainKey) }));
+      s.MainKey == KeyCode.None ? "—" : string.Join(" + ", s.Modifiers.Select(Name).Concat(new[] { Name(s.MainKey) }));
 
     public static string Name(KeyCode key)
     {
@@ -72,7 +72,7 @@ namespace StorageMaster.UI
     // Read from ZInput's current bindings.
     public static string ValheimConflict(KeyboardShortcut s)
     {
-      if((int)s.MainKey == 0) return null;
+      if(s.MainKey == KeyCode.None) return null;
       bool anyModifier = s.Modifiers.Contains(KeyCode.LeftControl) || s.Modifiers.Contains(KeyCode.RightControl);
 
       foreach(var (key, any, what) in HardCoded)
