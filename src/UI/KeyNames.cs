@@ -16,9 +16,9 @@ namespace StorageMaster.UI
       KeyCode.LeftAlt, KeyCode.RightAlt,
     };
 
-    // Keys the game handles itself. Entries marked anyModifier only clash
+    // Keys the game handles itself. Entries marked withCtrl only clash
     // when Ctrl is held as well.
-    static readonly (KeyCode key, bool anyModifier, string what)[] HardCoded =
+    static readonly (KeyCode key, bool withCtrl, string what)[] HardCoded =
     {
       (KeyCode.F1, true, "freeing the mouse"),
       (KeyCode.F2, false, "network stats"),
@@ -73,10 +73,10 @@ namespace StorageMaster.UI
     public static string ValheimConflict(KeyboardShortcut s)
     {
       if(s.MainKey == KeyCode.None) return null;
-      bool anyModifier = s.Modifiers.Contains(KeyCode.LeftControl) || s.Modifiers.Contains(KeyCode.RightControl);
+      bool ctrl = s.Modifiers.Contains(KeyCode.LeftControl) || s.Modifiers.Contains(KeyCode.RightControl);
 
-      foreach(var (key, any, what) in HardCoded)
-        if(key == s.MainKey && (!any || anyModifier)) return what;
+      foreach(var (key, withCtrl, what) in HardCoded)
+        if(key == s.MainKey && (!withCtrl || ctrl)) return what;
 
       var input = ZInput.instance;
       if(input == null) return null;
