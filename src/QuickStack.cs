@@ -35,7 +35,7 @@ namespace StorageMaster
                 _moved = _chests = _busy = 0;
             }
 
-            int indexed = 0;
+            int asked = 0;
             if (names.Count > 0)
             {
                 foreach (Container container in ChestAccess.FindNearby(Plugin.QuickStackRange.Value))
@@ -45,13 +45,12 @@ namespace StorageMaster
                         continue;
                     }
 
-                    indexed++;
-                    Container chest = container;
-                    ChestAccess.Request(chest, granted =>
+                    asked++;
+                    ChestAccess.Request(container, granted =>
                     {
                         if (granted)
                         {
-                            StackInto(chest.GetInventory());
+                            StackInto(container.GetInventory());
                         }
                         else
                         {
@@ -61,7 +60,7 @@ namespace StorageMaster
                 }
             }
 
-            if (indexed == 0)
+            if (asked == 0)
             {
                 Plugin.Show("No nearby chest holds any of your items");
                 return;

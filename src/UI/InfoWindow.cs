@@ -9,7 +9,7 @@ namespace StorageMaster.UI
   {
     static readonly ScrollWindow _window = new ScrollWindow(
       "StorageMasterInfo", "Storage Master",
-      "Version 1.2.0  ·  sorting, locked slots, quick stack and all your chests in one window",
+      $"Version {Plugin.Version}  ·  sorting, locked slots, quick stack and all your chests in one window",
       Fill) { Opened = Refresh };
 
     static TextMeshProUGUI _hotkeys;
