@@ -15,9 +15,9 @@ namespace StorageMaster
 
         // Inventory menu.
         private static UI.Badge _badge;
+        private static Button _sort, _mode, _quickStack, _autoSort, _storage, _info, _options;
 
         // Chest menu.
-        private static Button _sort, _mode, _quickStack, _autoSort, _storage, _info, _options;
         private static Button _sortChest, _chestMode;
         private static UI.Badge _chestBadge;
 
