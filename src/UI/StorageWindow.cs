@@ -1038,15 +1038,15 @@ public static class StorageWindow
         [HarmonyPatch]
         private static class BlockKeys
         {
-            private static System.Collections.Generic.IEnumerable<System.Reflection.MethodBase> TargetMethods()
+            private static IEnumerable<System.Reflection.MethodBase> TargetMethods()
             {
-                var names = new System.Collections.Generic.HashSet<string>
+                var names = new HashSet<string>
                 {
                     "GetButtonDown", "GetButtonUp", "GetButton",
                     "GetKey", "GetKeyDown", "GetKeyUp",
                     "GetMouseButton", "GetMouseButtonDown", "GetMouseButtonUp",
                 };
-                foreach (var m in HarmonyLib.AccessTools.GetDeclaredMethods(typeof(ZInput)))
+                foreach (var m in AccessTools.GetDeclaredMethods(typeof(ZInput)))
                     if (names.Contains(m.Name) && m.IsStatic && m.ReturnType == typeof(bool)) yield return m;
             }
 
